@@ -69,9 +69,9 @@ namespace System.Management.Automation
 
         public Runspace Runspace { get; set; }
         public bool HadErrors { get; private set; }
-        public PSDataStreams Streams { get; private set; }
+        public readonly PSDataStreams Streams = new PSDataStreams();
 
-        public static PowerShell Create() { return new PowerShell { Streams = new PSDataStreams() }; }
+        public static PowerShell Create() { return new PowerShell(); }
 
         public PowerShell AddCommand(string path) { command = path; return this; }
 
