@@ -96,7 +96,7 @@ internal static class IxvitecLauncher
             string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Ixvitec");
             Directory.CreateDirectory(dir);
             string file = Path.Combine(dir, "launcher.log");
-            File.AppendAllText(file, DateTime.Now.ToString("s") + "  " + "Ixvitec Access" + "\r\n" + text + "\r\n\r\n");
+            File.AppendAllText(file, DateTime.Now.ToString("s") + "  Ixvitec Access\r\n" + text + "\r\n\r\n");
         }
         catch { }
     }
